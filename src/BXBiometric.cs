@@ -71,7 +71,7 @@ namespace RenneMex
                     eventarg.reader = null;
                 }
 
-                if (eventType == (Int32)DataTypes.BiometricEventType.IMAGE_ACQUIRED)
+                if (eventType == (Int32)DataTypes.BiometricEventType.BX_IMAGE_CAPTURED)
                 {
                     if (rawImage != IntPtr.Zero)
                     {

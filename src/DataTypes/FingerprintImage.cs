@@ -76,7 +76,7 @@ namespace RenneMex.DataTypes
             bXImageOutput.width = this.width;
             bXImageOutput.height = this.height;
             bXImageOutput.resolution = this.res;
-            bXImageOutput.imageFormat = (Int32)FingerprintImageFormat.BX_IMAGEFORMAT_WT256_512x480;
+            bXImageOutput.imageFormat = (Int32)FingerprintImageFormat.BX_IMAGEFORMAT_RAW;
 
             GCHandle imageFormat = GCHandle.Alloc(this.rawImage, GCHandleType.Pinned);
             IntPtr bPtr = imageFormat.AddrOfPinnedObject();
@@ -156,7 +156,8 @@ namespace RenneMex.DataTypes
 
         ~FingerprintImage()
         {
-            GC.RemoveMemoryPressure(width * height);
+            if (width * height > 0)
+                GC.RemoveMemoryPressure(width * height);
         }
 
         /// <summary>
@@ -207,7 +208,7 @@ namespace RenneMex.DataTypes
         /// <returns></returns>
         public FingerprintTemplate ExtractTemplate(FingerprintTemplateFormat templateFormat)
         {
-            if (templateFormat == FingerprintTemplateFormat.BX_TEMPLATEFORMAT_NONE)
+            if (templateFormat == FingerprintTemplateFormat.BX_TEMPLATEFORMAT_UNKNOWN)
             {
                 templateFormat = FingerprintTemplateFormat.BX_TEMPLATEFORMAT_ISO;
             }
