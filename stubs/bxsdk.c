@@ -245,7 +245,6 @@ static int addImage(Field *field, const BXImage *image)
         return INVALID_ARGUMENT;
     const uint8_t *p = image->rawImage;
     int32_t w = image->width, h = image->height;
-    Field added = { { 0 }, { 0 }, 1 };
     double energy = 0;
     for (int c = 0; c < CELLS; c++) {
         double xx = 0, xy = 0, norm = 0;
@@ -258,16 +257,14 @@ static int addImage(Field *field, const BXImage *image)
                 xy += 2 * gx * gy;
                 norm += gx * gx + gy * gy;
             }
-        added.x[c] = norm > 0 ? xx / norm : 0;
-        added.y[c] = norm > 0 ? xy / norm : 0;
+        if (norm > 0) {
+            field->x[c] += xx / norm;
+            field->y[c] += xy / norm;
+        }
         energy += norm;
     }
     if (energy == 0)
-        return EXTRACT_FAIL;
-    for (int c = 0; c < CELLS; c++) {
-        field->x[c] += added.x[c];
-        field->y[c] += added.y[c];
-    }
+        return EXTRACT_FAIL; /* every cell was flat, so nothing was added */
     field->count++;
     return SUCCESS;
 }
