@@ -15,6 +15,7 @@ namespace RenneMex.DataTypes
         private Int32 width;
         private Int32 height;
         private Int32 res;
+        private Int32 memoryPressure;
         private FingerprintImageFormat imageFormat;
         #region  private methods
         private Bitmap CreateBitmapFromRawDataBuffer()
@@ -128,6 +129,7 @@ namespace RenneMex.DataTypes
                 this.res = res;
 
                 GC.AddMemoryPressure(width * height);
+                this.memoryPressure = width * height;
             }
             catch (Exception)
             {
@@ -156,8 +158,8 @@ namespace RenneMex.DataTypes
 
         ~FingerprintImage()
         {
-            if (width * height > 0)
-                GC.RemoveMemoryPressure(width * height);
+            if (memoryPressure > 0)
+                GC.RemoveMemoryPressure(memoryPressure);
         }
 
         /// <summary>
