@@ -65,37 +65,37 @@ namespace RenneMex.DataTypes
         {
             Byte[] bufImage;
 
-            BXImage bXImageInput = new BXImage();
-            bXImageInput.resolution = 500;
+            BXImage bXImageWSQ = new BXImage();
+            bXImageWSQ.resolution = 500;
 
-            bXImageInput.imageFormat = (Int32)FingerprintImageFormat.BX_IMAGEFORMAT_WSQ;
-            IntPtr ptrWSQImg = Marshal.AllocHGlobal(Marshal.SizeOf(bXImageInput));
-            Marshal.StructureToPtr(bXImageInput, ptrWSQImg, true);
+            bXImageWSQ.imageFormat = (Int32)FingerprintImageFormat.BX_IMAGEFORMAT_WSQ;
+            IntPtr ptrWSQImg = Marshal.AllocHGlobal(Marshal.SizeOf(bXImageWSQ));
+            Marshal.StructureToPtr(bXImageWSQ, ptrWSQImg, true);
 
-            BXImage bXImageOutput = new BXImage();
-            bXImageOutput.bufferSize = this.rawImage.Length;
-            bXImageOutput.width = this.width;
-            bXImageOutput.height = this.height;
-            bXImageOutput.resolution = this.res;
-            bXImageOutput.imageFormat = (Int32)FingerprintImageFormat.BX_IMAGEFORMAT_RAW;
+            BXImage bXImageRaw = new BXImage();
+            bXImageRaw.bufferSize = this.rawImage.Length;
+            bXImageRaw.width = this.width;
+            bXImageRaw.height = this.height;
+            bXImageRaw.resolution = this.res;
+            bXImageRaw.imageFormat = (Int32)FingerprintImageFormat.BX_IMAGEFORMAT_RAW;
 
-            GCHandle imageFormat = GCHandle.Alloc(this.rawImage, GCHandleType.Pinned);
-            IntPtr bPtr = imageFormat.AddrOfPinnedObject();
-            bXImageOutput.rawImage = bPtr;
+            GCHandle imageHandle = GCHandle.Alloc(this.rawImage, GCHandleType.Pinned);
+            IntPtr imagePtr = imageHandle.AddrOfPinnedObject();
+            bXImageRaw.rawImage = imagePtr;
 
-            IntPtr ptrbXImageOutput = Marshal.AllocHGlobal(Marshal.SizeOf(bXImageOutput));
-            Marshal.StructureToPtr(bXImageOutput, ptrbXImageOutput, true);
+            IntPtr ptrRawImg = Marshal.AllocHGlobal(Marshal.SizeOf(bXImageRaw));
+            Marshal.StructureToPtr(bXImageRaw, ptrRawImg, true);
 
             try
             {
-                BXException.CheckError(BXProxy.BX_ConvertImage(ptrbXImageOutput, ptrWSQImg));
+                BXException.CheckError(BXProxy.BX_ConvertImage(ptrRawImg, ptrWSQImg));
 
-                bXImageInput = (BXImage)Marshal.PtrToStructure(ptrWSQImg, typeof(BXImage));
+                bXImageWSQ = (BXImage)Marshal.PtrToStructure(ptrWSQImg, typeof(BXImage));
                 bufImage = null;
                 GC.Collect();
 
-                bufImage = new Byte[bXImageInput.bufferSize];
-                Marshal.Copy(bXImageInput.rawImage, bufImage, 0, bXImageInput.bufferSize);
+                bufImage = new Byte[bXImageWSQ.bufferSize];
+                Marshal.Copy(bXImageWSQ.rawImage, bufImage, 0, bXImageWSQ.bufferSize);
                 BXException.CheckError(BXProxy.BX_FreeImage(ptrWSQImg));
                 return bufImage;
             }
@@ -105,8 +105,8 @@ namespace RenneMex.DataTypes
             }
             finally
             {
-                imageFormat.Free();
-                Marshal.FreeHGlobal(ptrbXImageOutput);
+                imageHandle.Free();
+                Marshal.FreeHGlobal(ptrRawImg);
                 Marshal.FreeHGlobal(ptrWSQImg);
                 ptrWSQImg = IntPtr.Zero;
                 GC.Collect();
@@ -221,8 +221,8 @@ namespace RenneMex.DataTypes
             bXImage.height = this.height;
             bXImage.resolution = this.res;
 
-            GCHandle imageFormat = GCHandle.Alloc(this.rawImage, GCHandleType.Pinned);
-            IntPtr imagePtr = imageFormat.AddrOfPinnedObject();
+            GCHandle imageHandle = GCHandle.Alloc(this.rawImage, GCHandleType.Pinned);
+            IntPtr imagePtr = imageHandle.AddrOfPinnedObject();
             bXImage.rawImage = imagePtr;
 
             IntPtr templatePtr = IntPtr.Zero;
@@ -246,7 +246,7 @@ namespace RenneMex.DataTypes
             }
             finally
             {
-                imageFormat.Free();
+                imageHandle.Free();
                 Marshal.FreeHGlobal(ptr);
                 Marshal.FreeHGlobal(templatePtr);
             }

@@ -26,8 +26,8 @@ namespace RenneMex.DataTypes
             bXImage.height = image.Height;
             bXImage.resolution = image.Resolution;
 
-            GCHandle imageFormat = GCHandle.Alloc(image.RawImage, GCHandleType.Pinned);
-            IntPtr imagePtr = imageFormat.AddrOfPinnedObject();
+            GCHandle imageHandle = GCHandle.Alloc(image.RawImage, GCHandleType.Pinned);
+            IntPtr imagePtr = imageHandle.AddrOfPinnedObject();
             bXImage.rawImage = imagePtr;
 
             IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(bXImage));
@@ -44,7 +44,7 @@ namespace RenneMex.DataTypes
             finally
             {
                 Marshal.FreeHGlobal(ptr);
-                imageFormat.Free();
+                imageHandle.Free();
             }
         }
 
