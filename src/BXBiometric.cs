@@ -62,9 +62,9 @@ namespace RenneMex
 
                     string readerID = bxreader.readerID != IntPtr.Zero ? Marshal.PtrToStringAnsi(bxreader.readerID) : "";
                     string manufacturer = bxreader.manufacturer != IntPtr.Zero ? Marshal.PtrToStringAnsi(bxreader.manufacturer) : "";
-                    string sN = bxreader.serial != IntPtr.Zero ? Marshal.PtrToStringAnsi(bxreader.serial) : "";
-                    var r = new Data_Types.FingerprintScanner(sN, manufacturer, readerID);
-                    eventarg.reader = r;
+                    string serial = bxreader.serial != IntPtr.Zero ? Marshal.PtrToStringAnsi(bxreader.serial) : "";
+                    var scanner = new Data_Types.FingerprintScanner(serial, manufacturer, readerID);
+                    eventarg.reader = scanner;
                 }
                 else
                 {
@@ -119,9 +119,9 @@ namespace RenneMex
         /// <returns></returns>
         public void InitSDK()
         {
-            BXEventHandler d1 = new BXEventHandler(EventFilter);
-            DataTypes.BXException.CheckError(BXProxy.BX_Init(d1));
-            _eventDelegateGCHandle = GCHandle.Alloc(d1, GCHandleType.Normal);
+            BXEventHandler eventDelegate = new BXEventHandler(EventFilter);
+            DataTypes.BXException.CheckError(BXProxy.BX_Init(eventDelegate));
+            _eventDelegateGCHandle = GCHandle.Alloc(eventDelegate, GCHandleType.Normal);
         }
 
         /// <summary>
