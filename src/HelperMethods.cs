@@ -46,17 +46,16 @@ namespace RenneMex
         {
             var assembly = Assembly.GetExecutingAssembly();
             
-            string directoryName = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\" + binaryName;
+            string binaryPath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "\\" + binaryName;
             
-            if (!File.Exists(directoryName))
+            if (!File.Exists(binaryPath))
             {
                 string name = "RenneMex.native." + (Is64BitProcess() ? "x64." : "x86.") + binaryName;
                 using (Stream stream = assembly.GetManifestResourceStream(name))
                 {
                     System.Console.WriteLine(name);
                     byte[] bytes = new BinaryReader(stream).ReadBytes((int)stream.Length);
-                    string directoryName2 = Path.GetDirectoryName(assembly.Location);
-                    File.WriteAllBytes(directoryName, bytes);
+                    File.WriteAllBytes(binaryPath, bytes);
                 }
             }
         }
