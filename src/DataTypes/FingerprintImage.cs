@@ -225,20 +225,17 @@ namespace RenneMex.DataTypes
             IntPtr imagePtr = imageHandle.AddrOfPinnedObject();
             bXImage.rawImage = imagePtr;
 
-            IntPtr templatePtr = IntPtr.Zero;
             Int32 templateLength = (templateFormat == FingerprintTemplateFormat.BX_TEMPLATEFORMAT_FAST ? 16348 : 2048) * Marshal.SizeOf(typeof(Byte));
-            templatePtr = Marshal.AllocHGlobal(templateLength);
+            IntPtr templatePtr = Marshal.AllocHGlobal(templateLength);
 
             IntPtr ptr = Marshal.AllocHGlobal(Marshal.SizeOf(bXImage));
             Marshal.StructureToPtr(bXImage, ptr, true);
 
-            FingerprintTemplate fingerprintTemplate = null;
             try
             {
                 DataTypes.BXException.CheckError(BXProxy.BX_ExtractFeatures(ptr, templatePtr, ref templateLength, templateFormat));
                 templatePtr = Marshal.ReAllocHGlobal(templatePtr, (IntPtr)templateLength);
-                fingerprintTemplate = new FingerprintTemplate(templatePtr, templateLength, templateFormat);
-                return fingerprintTemplate;
+                return new FingerprintTemplate(templatePtr, templateLength, templateFormat);
             }
             catch (DataTypes.BXException exp)
             {

@@ -54,17 +54,14 @@ namespace RenneMex.DataTypes
         /// <param name="templateFormat">Template format</param>
         public FingerprintTemplate GetMergedTemplate(FingerprintTemplateFormat templateFormat)
         {
-            IntPtr templatePtr = IntPtr.Zero;
             Int32 templateLength = (templateFormat == FingerprintTemplateFormat.BX_TEMPLATEFORMAT_FAST ? 16348 : 2048) * Marshal.SizeOf(typeof(Byte));
-            templatePtr = Marshal.AllocHGlobal(templateLength);
+            IntPtr templatePtr = Marshal.AllocHGlobal(templateLength);
 
-            FingerprintTemplate fingerprintTemplate = null;
             try
             {
                 DataTypes.BXException.CheckError(BXProxy.BX_GetMergedTemplate(this.mergeContext, templatePtr, ref templateLength, templateFormat));
                 templatePtr = Marshal.ReAllocHGlobal(templatePtr, (IntPtr)templateLength);
-                fingerprintTemplate = new FingerprintTemplate(templatePtr, templateLength, templateFormat);
-                return fingerprintTemplate;
+                return new FingerprintTemplate(templatePtr, templateLength, templateFormat);
             }
             catch (DataTypes.BXException exp)
             {
