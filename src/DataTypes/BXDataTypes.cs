@@ -5,7 +5,7 @@
 
 namespace RenneMex.DataTypes
 {
-	#region FingerdInformation
+	#region Fingerprint Formats
 
 	/// <summary>
 	/// Fingerprint image format.
@@ -80,7 +80,7 @@ namespace RenneMex.DataTypes
 		BX_READER_PLUG,
 		/// <summary>
 		/// A fingerprint reader has been unplugged. All acquisition threads, synchronous and asynchronous, will stop working until the 
-		///  reader is reconnected. Subsequent CaptureSync calls will return immediately with a TIMEOUT error.
+		///  reader is reconnected. Subsequent SyncCapture calls will return immediately with a TIMEOUT error.
 		/// </summary>
 		BX_READER_UNPLUG,
 		/// <summary>

@@ -20,7 +20,7 @@ namespace RenneMex.DataTypes
         public BiometricEventType eventType { get; set; }
 
         /// <summary>
-        /// Represents the captured biometric image. Only available with BX_EVENT_IMAGE_ACQUIRED.
+        /// Represents the captured biometric image. Only available with BX_IMAGE_CAPTURED.
         /// </summary>
         public FingerprintImage bioImage { get; set; }
     }
